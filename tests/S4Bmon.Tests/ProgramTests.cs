@@ -4,7 +4,7 @@ using Xunit;
 
 namespace S4Bmon.Tests
 {
-    public class JobTests
+    public class ProgramTests
     {
         static IEnumerable<string> Calls(List<string> lines)
         {
